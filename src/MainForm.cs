@@ -511,7 +511,7 @@ namespace DorvoTix
                     {
                         // Each button selects its own TV's address.
                         string ip = f.Ip;
-                        tvList.Controls.Add(B((f.Name ?? "TV Samsung") + " · " + ip, false, (s, e) => Select(ip)));
+                        tvList.Controls.Add(B((f.Name ?? "TV Samsung") + " · " + ip, false, (sender, e) => Select(ip)));
                     }
                 }
 
