@@ -94,7 +94,7 @@ namespace DorvoTix.Tests
             using (Window w = new Window(url))
             {
                 w.Shows("Revendedor: Loja Centro");
-                Assert.True(api.Printed("GET /cliente/sessao 401"));
+                api.Saw("GET /cliente/sessao 401");
                 Assert.NotEqual("de-um-servidor-que-reiniciou", Settings.Get("sessao"));
             }
         }
