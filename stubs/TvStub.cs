@@ -27,8 +27,7 @@ namespace DorvoTix.Stubs
             Duid = duid;
             Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tv-" + ip)).FullName;
             byte[] about = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new {
-                device = new { name, model, developerMode = developer ? "1" : "0", developerIP = developerIp, type = "Samsung SmartTV" },
-                type = "Samsung SmartTV"
+                device = new { name, model, developerMode = developer ? "1" : "0", developerIP = developerIp, type = "Samsung SmartTV" }
             }));
             HttpListener web = new HttpListener();
             web.Prefixes.Add("http://" + ip + ":8001/");

@@ -66,8 +66,10 @@ namespace DorvoTix.Tests
             return new Stub("api", url.Split(':')[2], data ?? Wait.Data);
         }
 
-        public static Stub Tv(string ip, string name, string model, bool developer, string restart = "") =>
-            new Stub("tv", ip, name, model, "DUID-" + name, developer ? "1" : "0", "10.77.0.1", restart);
+        public static Stub Tv(string ip, string name, string model, bool developer, string restart = "") => new Stub(TvArgs(ip, name, model, developer, restart));
+
+        public static string[] TvArgs(string ip, string name, string model, bool developer, string restart = "") =>
+            new[] { "tv", ip, name, model, "DUID-" + name, developer ? "1" : "0", "10.77.0.1", restart };
 
         public bool Printed(string text) { lock (lines) return lines.Any(l => l.Contains(text)); }
 
@@ -124,6 +126,12 @@ namespace DorvoTix.Tests
         }
 
         public void Type(string box, string text) => On(() => Field<TextBox>(box).Text = text);
+
+        public void Enter(string code)
+        {
+            Type("codeBox6", code);
+            Click("Continuar");
+        }
 
         public void Dispose()
         {

@@ -55,8 +55,7 @@ namespace DorvoTix.Tests
             using (Stub api = Stub.Api(out string url))
             using (Window w = new Window(url))
             {
-                w.Type("codeBox6", "123456");
-                w.Click("Continuar");
+                w.Enter("123456");
                 w.Shows("Revendedor: Loja Centro");
                 w.Shows("Instalar DorvoTix TV");
                 Assert.Equal("123456", Settings.Get("codigo"));
@@ -70,15 +69,12 @@ namespace DorvoTix.Tests
             using (Stub api = Stub.Api(out string url))
             using (Window w = new Window(url))
             {
-                w.Type("codeBox6", "12345");
-                w.Click("Continuar");
+                w.Enter("12345");
                 w.Shows("O código tem 6 números.");
                 Assert.False(api.Printed("/cliente/entrar"));
-                w.Type("codeBox6", "999999");
-                w.Click("Continuar");
+                w.Enter("999999");
                 w.Shows("Código não encontrado");
-                w.Type("codeBox6", "654321");
-                w.Click("Continuar");
+                w.Enter("654321");
                 w.Shows("Revendedor: Loja Norte");
                 Assert.Contains("expirou", w.Field<Label>("appsHint").Text);
                 Assert.DoesNotContain("Instalar DorvoTix TV", w.Texts);
@@ -167,7 +163,7 @@ namespace DorvoTix.Tests
             using (Window w = new Window("http://127.0.0.1:9"))
             {
                 w.Shows("Sala de 2020\r\nReinicie a TV");
-                tv.Restart("tv", "10.77.0.20", "Sala", "20_NIKEM_UHD", "DUID-Sala", "1", "10.77.0.1");
+                tv.Restart(Stub.TvArgs("10.77.0.20", "Sala", "20_NIKEM_UHD", true));
                 w.Shows("Sala de 2020\r\nTV pronta", 12);
             }
         }
