@@ -461,11 +461,11 @@ namespace DorvoTix
             if (target == null) return;
             string me = TvScan.MyIp();
             // For an "ip:port" entry, only that host and port are probed: open gives NotDeveloper,
-            // closed gives Unknown. A non-numeric port throws, and every caller wraps Refresh in
-            // try/catch.
+            // closed gives Unknown. A port that is not a number is shown as an invalid address.
             if (target.Contains(":"))
             {
-                bool netflix = TvScan.Open(target.Split(':')[0], int.Parse(target.Split(':')[1]), 1500);
+                if (!int.TryParse(target.Split(':')[1], out int port)) { Show(null, null, "Endereço inválido", "Depois dos dois-pontos vem a porta, só com números."); return; }
+                bool netflix = TvScan.Open(target.Split(':')[0], port, 1500);
                 FoundTv t = new FoundTv { Ip = target, Name = "TV (" + target + ")", SdbOpen = netflix };
                 Readiness rr = netflix ? Readiness.NotDeveloper : Readiness.Unknown;
                 var (ti2, gu2, _2) = Guide.Text(t, rr);
@@ -503,6 +503,9 @@ namespace DorvoTix
                 hostIp.Text = TvScan.MyIp() ?? "?";
                 hostIp.Visible = showIp;
 
+                // The old buttons are disposed with their fonts, since the watcher redraws this list
+                // every few seconds.
+                foreach (Control c in tvList.Controls.Cast<Control>().ToArray()) { Font f = c.Font; c.Dispose(); f.Dispose(); }
                 tvList.Controls.Clear();
                 // The list appears only when no TV is chosen or several were found.
                 if (tvIp == null || tvs.Count > 1)
