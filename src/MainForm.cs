@@ -465,10 +465,10 @@ namespace DorvoTix
             if (target.Contains(":"))
             {
                 if (!int.TryParse(target.Split(':')[1], out int port)) { Show(null, null, "Endereço inválido", "Depois dos dois-pontos vem a porta, só com números."); return; }
-                bool netflix = TvScan.Open(target.Split(':')[0], port, 1500);
-                FoundTv t = new FoundTv { Ip = target, Name = "TV (" + target + ")", SdbOpen = netflix };
-                Readiness rr = netflix ? Readiness.NotDeveloper : Readiness.Unknown;
-                var (ti2, gu2, _2) = Guide.Text(t, rr);
+                bool open = TvScan.Open(target.Split(':')[0], port, 1500);
+                FoundTv t = new FoundTv { Ip = target, Name = "TV (" + target + ")", SdbOpen = open };
+                Readiness rr = open ? Readiness.NotDeveloper : Readiness.Unknown;
+                var (ti2, gu2, _) = Guide.Text(t, rr);
                 Show(t, rr, ti2, gu2);
                 return;
             }
@@ -476,9 +476,9 @@ namespace DorvoTix
             // Readiness becomes null here, so WatchLoop keeps retrying until the TV answers.
             if (v == null) { Show(null, null, "Aguardando a TV…", "Não encontro a TV em " + target + " agora. Se ela está reiniciando, espere ligar: o programa confere sozinho. Se trocou de rede, procure de novo."); return; }
             Readiness r = TvScan.Of(v, me);
-            var (ti, gu, ip) = Guide.Text(v, r);
+            var (ti, gu, showsIp) = Guide.Text(v, r);
             // Only this path can turn showIp on. Show turns it off for a null or Ready result.
-            showIp = ip;
+            showIp = showsIp;
             Show(v, r, ti, gu);
         }
 
