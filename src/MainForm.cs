@@ -436,11 +436,11 @@ namespace DorvoTix
         {
             while (!closing)
             {
-                // Polls every 4 s, skipping while installing, with no TV, or once ready. Refresh
+                // Polls every 4 s, skipping while installing, with no TV, or once ready. RefreshTv
                 // errors are swallowed so the loop keeps running.
                 Thread.Sleep(4000);
                 if (installing || tvIp == null || readiness == Readiness.Ready) continue;
-                try { Refresh(); } catch { }
+                try { RefreshTv(); } catch { }
             }
         }
 
@@ -451,10 +451,10 @@ namespace DorvoTix
             Settings.Set("tv", tvIp);
             Ui(() => ipBox.Text = tvIp);
             Show(null, null, "Conferindo a TV…", "");
-            ThreadPool.QueueUserWorkItem(delegate { try { Refresh(); } catch { } });
+            ThreadPool.QueueUserWorkItem(delegate { try { RefreshTv(); } catch { } });
         }
 
-        void Refresh()
+        void RefreshTv()
         {
             // tvIp is read once because another thread may change it during the check.
             string target = tvIp;
@@ -695,7 +695,7 @@ namespace DorvoTix
                     // The TV is re-checked because the install may restart it. While it is not
                     // ready, WatchLoop resumes polling.
                     installing = false;
-                    try { Refresh(); } catch { }
+                    try { RefreshTv(); } catch { }
                     RefreshSteps();
                 }
             });
