@@ -651,8 +651,7 @@ namespace DorvoTix
 
                 foreach (Api.AppInfo app in s.Apps)
                 {
-                    Api.AppInfo a = app;
-                    appsBox.Controls.Add(B("Instalar " + a.Title, true, (sender, e) => Install(a)));
+                    appsBox.Controls.Add(B("Instalar " + app.Title, true, (sender, e) => Install(app)));
                 }
             });
             RefreshSteps();
